@@ -118,6 +118,7 @@ namespace userManagement
             }
             if (userManagementClass.verifyUserCredentials(g_userName, g_domain, Password) == false)
             {
+                g_userSid = null;
                 return false;
             }
             g_isMicrosoftAccount = true;

@@ -45,6 +45,9 @@ namespace userManagement
              ref IntPtr phToken
              );
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
+
         [DllImport("credui.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "CredUIParseUserName")]
         private static extern uint CredUIParseUserName(string username, StringBuilder user, uint maxUserChars, StringBuilder domain, uint maxDomainChars);
 
@@ -54,7 +57,15 @@ namespace userManagement
             uint dwBufferUserLength = 512, dwBufferDomainLength = 512;
             uint Err = 0;
 
-            Err = CredUIParseUserName(new SecurityIdentifier(userSid).Translate(typeof(NTAccount)).ToString(), szBufferUser, dwBufferUserLength, szBufferDomain, dwBufferDomainLength);
+            try
+            {
+                Err = CredUIParseUserName(new SecurityIdentifier(userSid).Translate(typeof(NTAccount)).ToString(), szBufferUser, dwBufferUserLength, szBufferDomain, dwBufferDomainLength);
+            }
+            catch (IdentityNotMappedException e)
+            {
+                MessageBox.Show("convertSidToUserName: " + userSid + " " + e.Message);
+                return false;
+            }
             if (Err != 0)
             {
                 MessageBox.Show("convertSidToUserName: CredUIParseUserName ret " + Err.ToString());
@@ -139,8 +150,13 @@ namespace userManagement
                 remote = true;
             }
             
-            PrincipalContext ctx = new PrincipalContext(
-                remote == false ? ContextType.Machine : ContextType.Domain);
+            PrincipalContext ctx = null;
+            try
+            {
+                ctx = new PrincipalContext(
+                    remote == false ? ContextType.Machine : ContextType.Domain);
+            }
+            catch (PrincipalServerDownException) { }
 
             if (ctx == null)
             {
@@ -151,10 +167,14 @@ namespace userManagement
             UserPrincipal user = UserPrincipal.FindByIdentity(ctx, username);
             if (user == null)
             {  
+                ctx.Dispose();
                 MessageBox.Show("findbyid failed");
                 return null;
             }
-            return user.Sid.ToString();
+            string sid = user.Sid.ToString();
+            user.Dispose();
+            ctx.Dispose();
+            return sid;
         }
 
         public static bool verifyUserCredentials(string username, string domain, string pwd)
@@ -165,6 +185,7 @@ namespace userManagement
             // domain and password were accepted together.
             if (LogonUser(username, domain, pwd, 2 /*interactive logon*/, 0 /*winnt50 == LOGON32_PROVIDER_DEFAULT */, ref accessToken) == true)
             {
+                CloseHandle(accessToken);
                 return true;
             }
             Marshal.GetLastWin32Error();
@@ -220,6 +241,7 @@ namespace userManagement
                     }
                 }
             }
+            rk.Close();
             return null;
         }
 
@@ -269,6 +291,7 @@ namespace userManagement
                     }
                 }
             }
+            rk.Close();
             return null;
 
         }
