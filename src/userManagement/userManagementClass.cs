@@ -125,7 +125,7 @@ namespace userManagement
             return StringSid;
         }
         
-        public static void sidToQualiiedUserName(string sid)
+        public static void sidToQualifiedUserName(string sid)
         {
             try
             {
