@@ -179,8 +179,7 @@ namespace userManagement
 
         public static bool verifyUserCredentials(string username, string domain, string pwd)
         {
-            IntPtr accessToken = new System.IntPtr(0);
-            accessToken = IntPtr.Zero;
+            IntPtr accessToken = IntPtr.Zero;
             // Type 2 is interactive logon and 0 is the default provider. True means the name,
             // domain and password were accepted together.
             if (LogonUser(username, domain, pwd, 2 /*interactive logon*/, 0 /*winnt50 == LOGON32_PROVIDER_DEFAULT */, ref accessToken) == true)
@@ -188,7 +187,6 @@ namespace userManagement
                 CloseHandle(accessToken);
                 return true;
             }
-            Marshal.GetLastWin32Error();
             return false;
         }
         
