@@ -85,7 +85,7 @@ namespace userManagement
             g_isTrialVersion = DragonIsTrialVersion();
             // Expiry is queried only for a trial build, so a full version never reads as expired.
             g_isTrialExpired = g_isTrialVersion && DragonIsTrialExpired();
-            g_isUserAlreadyEnrolled = DragonCheckUserEnrolled(g_userSid) == DRAGON_ENROLL_YES ? true : false;
+            g_isUserAlreadyEnrolled = DragonCheckUserEnrolled(g_userSid) == DRAGON_ENROLL_YES;
             g_NumUsersEnrolled = DragonGetNumberOsUsersEnrolled();
             return true;
         }
@@ -178,7 +178,7 @@ namespace userManagement
             // The live id is sent as an empty string for accounts that are not Microsoft accounts.
             // A result of 0 means the enrollment did not go through.
             uResult = DragonEnrollUser(g_userSid, g_userName, g_domain, g_pwd, g_isMicrosoftAccount, g_isMicrosoftAccount ? g_liveId : "", Theme, NumDragsEnrolled, startIndex, endIndex);
-            if (uResult.CompareTo(0) == 0)
+            if (uResult == 0)
             {
                 MessageBox.Show(rm.GetString("STR_COMM_FAILED"));
             }
